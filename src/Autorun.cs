@@ -1,0 +1,34 @@
+using System.Diagnostics;
+using Microsoft.Win32;
+
+namespace SimFlightPath
+{
+    public class Autorun
+    {
+        private static readonly string _keyName = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
+        private static readonly string _valueName = App.Name;
+        private static readonly string _value = Process.GetCurrentProcess().MainModule?.FileName ?? "";
+
+        public static bool IsSet
+        {
+            get
+            {
+                // It counts as set only if the stored path exactly matches this executable, so a
+                // moved exe reads as not set.
+                return _value.Equals(Registry.CurrentUser.OpenSubKey(_keyName)?.GetValue(_valueName, null));
+            }
+            set
+            {
+                if (value)
+                {
+                    // If the Run key cannot be opened, nothing is written and no error is raised.
+                    Registry.CurrentUser.OpenSubKey(_keyName, true)?.SetValue(_valueName, _value);
+                }
+                else
+                {
+                    Registry.CurrentUser.OpenSubKey(_keyName, true)?.DeleteValue(_valueName);
+                }
+            }
+        }
+    }
+}
