@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace SimFlightPath
 {
-    using Hardcodet.Wpf.TaskbarNotification;
+    using H.NotifyIcon;
     using System.Windows;
     using Microsoft.Win32;
 
@@ -65,6 +65,9 @@ namespace SimFlightPath
             SetupExceptionHandling();
 
             _notifyIcon = (TaskbarIcon)FindResource("NotifyIcon");
+            // An icon kept in resources is only created on this call; Efficiency Mode stays off
+            // while flights are recorded.
+            _notifyIcon.ForceCreate(enablesEfficiencyMode: false);
             FlightLogger.Instance.Start();
         }
 

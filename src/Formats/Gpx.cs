@@ -197,12 +197,10 @@ namespace SimFlightPath.Formats
         public static void ExportGpx(string sourceFileName, string destFileName)
         {
             var gpx = LoadFromFile(sourceFileName);
-            // A file without waypoints is not exported at all, so no destination file is created.
+            // Waypoints are filtered when there are some; the file is written either way.
             if (gpx?.wpt != null)
-            {
                 gpx.wpt = FilterWaypoints(gpx.wpt)?.ToArray();
-                SaveToFile(destFileName, gpx);
-            }
+            SaveToFile(destFileName, gpx);
         }
 
         /// <summary>

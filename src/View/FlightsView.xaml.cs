@@ -169,7 +169,7 @@ namespace SimFlightPath.View
                 {
                     lcvFlights.SortDescriptions.Clear();
                     // Sort and group properties are "SG" plus the enum member name, e.g. grouping
-                    // by Modified uses SGModified, so the items must expose such properties.
+                    // by Date uses SGDate, so the items must expose such properties.
                     SortDescription sortDescription = new SortDescription(
                       "SG" + Properties.Settings.Default.FlightViewSortBy.GetName(),
                       Properties.Settings.Default.FlightViewSortByAscending
@@ -190,7 +190,7 @@ namespace SimFlightPath.View
 
                         PropertyGroupDescription groupDescription = new PropertyGroupDescription("SG" +
                             Properties.Settings.Default.FlightViewGroupBy.GetName());
-                        if (Properties.Settings.Default.FlightViewGroupBy == FlightsViewGroup.Modified)
+                        if (Properties.Settings.Default.FlightViewGroupBy == FlightsViewGroup.Date)
                         {
                             // Groups use the DateGroupConverter buckets while sorting still uses
                             // the raw date, so the buckets appear in date order.

@@ -468,13 +468,19 @@ namespace SimFlightPath.ViewModel
             if (SimFlightPath.Model.LogFiles.Instance.Watcher != null)
             {
                 // Watcher events are paused during the write, so this app's own save is not picked
-                // up as an external change. If SaveGpx throws, they stay disabled.
+                // up as an external change. They are enabled again even if SaveGpx throws.
                 SimFlightPath.Model.LogFiles.Instance.Watcher.EnableRaisingEvents = false;
             }
-            _logFile?.SaveGpx(gpx);
-            if (SimFlightPath.Model.LogFiles.Instance.Watcher != null)
+            try
             {
-                SimFlightPath.Model.LogFiles.Instance.Watcher.EnableRaisingEvents = true;
+                _logFile?.SaveGpx(gpx);
+            }
+            finally
+            {
+                if (SimFlightPath.Model.LogFiles.Instance.Watcher != null)
+                {
+                    SimFlightPath.Model.LogFiles.Instance.Watcher.EnableRaisingEvents = true;
+                }
             }
         }
     }

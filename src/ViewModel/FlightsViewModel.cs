@@ -70,6 +70,17 @@ namespace SimFlightPath.ViewModel
             }
         }
 
+        public bool FlightViewSortByDescending
+        {
+            // Stored inverted like FlightViewGroupByDescending.
+            get => !Properties.Settings.Default.FlightViewSortByAscending;
+            set
+            {
+                Properties.Settings.Default.FlightViewSortByAscending = !value;
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(FlightViewSortByDescending)));
+            }
+        }
+
         /// <summary>
         /// The root folder view model is built with a null argument.
         /// </summary>
@@ -149,7 +160,7 @@ namespace SimFlightPath.ViewModel
             if (parameter is IList selectedFlights)
             {
                 // This query is lazy, so it is re-read from the selection each time it is
-                // enumerated. It is enumerated by Any() and again inside the background task.
+                // enumerated; the files are taken from it before the background task.
                 var flights = selectedFlights.OfType<FlightViewModel>();
                 if (flights.Any())
                 {
@@ -170,6 +181,7 @@ namespace SimFlightPath.ViewModel
                         Mouse.OverrideCursor = Cursors.Wait;
 
                         Properties.Settings.Default.ExportAsFilterIndex = sfd.FilterIndex;
+                        var files = flights.Select(f => f.FileInfo).ToArray();
 
                         try
                         {
@@ -178,7 +190,7 @@ namespace SimFlightPath.ViewModel
                             // InvalidOperationException is caught and shown.
                             await Task.Run(() =>
                             {
-                                LogFiles.Merge(flights.Select(f => f.FileInfo).ToArray(), sfd.FileName);
+                                LogFiles.Merge(files, sfd.FileName);
                             });
                         }
                         catch (InvalidOperationException x)
@@ -208,16 +220,20 @@ namespace SimFlightPath.ViewModel
                             LogFiles.Instance.Watcher.EnableRaisingEvents = false;
 
                         // Delete the selected flight files from disk
-                        foreach (var flight in flights)
+                        try
                         {
-                            if (!string.IsNullOrEmpty(flight.FileInfo?.FullName))
-                                File.Delete(flight.FileInfo.FullName);
+                            foreach (var flight in flights)
+                            {
+                                if (!string.IsNullOrEmpty(flight.FileInfo?.FullName))
+                                    File.Delete(flight.FileInfo.FullName);
+                            }
                         }
-
-                        // Watching is switched back on only after every delete has finished. If a
-                        // File.Delete throws, this line is skipped and the watcher stays disabled.
-                        if (LogFiles.Instance.Watcher != null)
-                            LogFiles.Instance.Watcher.EnableRaisingEvents = true;
+                        finally
+                        {
+                            // Watching is switched back on after every delete, also when one throws.
+                            if (LogFiles.Instance.Watcher != null)
+                                LogFiles.Instance.Watcher.EnableRaisingEvents = true;
+                        }
 
                         // This will invoke viewModel.RefreshData() and view.OnDataContextChanged(), updating the UI
                         LogFiles.Instance.RefreshFileList();

@@ -45,7 +45,7 @@ namespace SimFlightPath.ViewModel
         }
 
         /// <summary>
-        /// An unparsable LineColor setting falls back to the default value of the KmlLineColor
+        /// An unparsable LineColor setting falls back to the default value of the LineColor
         /// setting.
         /// </summary>
         public SolidColorBrush LineColorBrush
@@ -59,7 +59,7 @@ namespace SimFlightPath.ViewModel
                 }
                 catch (FormatException)
                 {
-                    color = (Color)ColorConverter.ConvertFromString((string)Properties.Settings.Default.Properties["KmlLineColor"].DefaultValue);
+                    color = (Color)ColorConverter.ConvertFromString((string)Properties.Settings.Default.Properties["LineColor"].DefaultValue);
                 }
                 return new SolidColorBrush(color);
             }

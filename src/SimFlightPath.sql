@@ -1,0 +1,55 @@
+-- Airport database read by Model/AirportDb.cs. Build with: sqlite3 SimFlightPath.bin < SimFlightPath.sql
+CREATE TABLE airport (
+    ident TEXT PRIMARY KEY,
+    name TEXT NOT NULL,
+    municipality TEXT,
+    latitude_deg REAL NOT NULL,
+    longitude_deg REAL NOT NULL,
+    continent TEXT,
+    country TEXT,
+    region TEXT
+);
+
+INSERT INTO airport VALUES
+('LFPG', 'Paris-Charles de Gaulle Airport', 'Paris', 49.0097, 2.5479, 'Europe', 'France', 'Île-de-France'),
+('LFPO', 'Paris-Orly Airport', 'Paris', 48.7233, 2.3794, 'Europe', 'France', 'Île-de-France'),
+('LFPB', 'Paris-Le Bourget Airport', 'Paris', 48.9694, 2.4414, 'Europe', 'France', 'Île-de-France'),
+('LFMN', 'Nice Côte d''Azur Airport', 'Nice', 43.6584, 7.2159, 'Europe', 'France', 'Provence-Alpes-Côte d''Azur'),
+('LFRB', 'Brest Bretagne Airport', 'Brest', 48.4479, -4.4185, 'Europe', 'France', 'Bretagne'),
+('EGLL', 'London Heathrow Airport', 'London', 51.4706, -0.4619, 'Europe', 'United Kingdom', 'England'),
+('EHAM', 'Amsterdam Airport Schiphol', 'Amsterdam', 52.3086, 4.7639, 'Europe', 'Netherlands', 'North Holland'),
+('EDDF', 'Frankfurt am Main Airport', 'Frankfurt am Main', 50.0333, 8.5706, 'Europe', 'Germany', 'Hesse'),
+('LEMD', 'Adolfo Suárez Madrid-Barajas Airport', 'Madrid', 40.4719, -3.5626, 'Europe', 'Spain', 'Community of Madrid'),
+('LIRF', 'Rome Fiumicino Airport', 'Rome', 41.8003, 12.2389, 'Europe', 'Italy', 'Lazio'),
+('KJFK', 'John F. Kennedy International Airport', 'New York', 40.6398, -73.7789, 'North America', 'United States', 'New York'),
+('KLAX', 'Los Angeles International Airport', 'Los Angeles', 33.9425, -118.4080, 'North America', 'United States', 'California'),
+('KSFO', 'San Francisco International Airport', 'San Francisco', 37.6190, -122.3750, 'North America', 'United States', 'California'),
+('KORD', 'Chicago O''Hare International Airport', 'Chicago', 41.9786, -87.9048, 'North America', 'United States', 'Illinois'),
+('PANC', 'Ted Stevens Anchorage International Airport', 'Anchorage', 61.1744, -149.9960, 'North America', 'United States', 'Alaska'),
+('CYYZ', 'Toronto Pearson International Airport', 'Toronto', 43.6772, -79.6306, 'North America', 'Canada', 'Ontario'),
+('MMMX', 'Mexico City International Airport', 'Mexico City', 19.4363, -99.0721, 'North America', 'Mexico', 'Mexico City'),
+('SBGR', 'São Paulo/Guarulhos International Airport', 'São Paulo', -23.4356, -46.4731, 'South America', 'Brazil', 'São Paulo'),
+('SAEZ', 'Ministro Pistarini International Airport', 'Buenos Aires', -34.8222, -58.5358, 'South America', 'Argentina', 'Buenos Aires'),
+('SCEL', 'Arturo Merino Benítez International Airport', 'Santiago', -33.3930, -70.7858, 'South America', 'Chile', 'Santiago Metropolitan'),
+('SPJC', 'Jorge Chávez International Airport', 'Lima', -12.0219, -77.1143, 'South America', 'Peru', 'Callao'),
+('SKBO', 'El Dorado International Airport', 'Bogotá', 4.7016, -74.1469, 'South America', 'Colombia', 'Bogotá'),
+('FACT', 'Cape Town International Airport', 'Cape Town', -33.9648, 18.6017, 'Africa', 'South Africa', 'Western Cape'),
+('FAOR', 'O. R. Tambo International Airport', 'Johannesburg', -26.1392, 28.2460, 'Africa', 'South Africa', 'Gauteng'),
+('HECA', 'Cairo International Airport', 'Cairo', 30.1219, 31.4056, 'Africa', 'Egypt', 'Cairo'),
+('HKJK', 'Jomo Kenyatta International Airport', 'Nairobi', -1.3192, 36.9278, 'Africa', 'Kenya', 'Nairobi'),
+('GMMN', 'Mohammed V International Airport', 'Casablanca', 33.3675, -7.5900, 'Africa', 'Morocco', 'Casablanca-Settat'),
+('RJTT', 'Tokyo Haneda Airport', 'Tokyo', 35.5523, 139.7800, 'Asia', 'Japan', 'Tokyo'),
+('RKSI', 'Incheon International Airport', 'Seoul', 37.4691, 126.4510, 'Asia', 'South Korea', 'Incheon'),
+('ZBAA', 'Beijing Capital International Airport', 'Beijing', 40.0801, 116.5850, 'Asia', 'China', 'Beijing'),
+('VHHH', 'Hong Kong International Airport', 'Hong Kong', 22.3089, 113.9150, 'Asia', 'Hong Kong', 'Islands'),
+('WSSS', 'Singapore Changi Airport', 'Singapore', 1.3502, 103.9940, 'Asia', 'Singapore', 'East Region'),
+('VIDP', 'Indira Gandhi International Airport', 'New Delhi', 28.5665, 77.1031, 'Asia', 'India', 'Delhi'),
+('OMDB', 'Dubai International Airport', 'Dubai', 25.2528, 55.3644, 'Asia', 'United Arab Emirates', 'Dubai'),
+('YSSY', 'Sydney Kingsford Smith Airport', 'Sydney', -33.9461, 151.1770, 'Oceania', 'Australia', 'New South Wales'),
+('YMML', 'Melbourne Airport', 'Melbourne', -37.6733, 144.8430, 'Oceania', 'Australia', 'Victoria'),
+('NZAA', 'Auckland Airport', 'Auckland', -37.0081, 174.7920, 'Oceania', 'New Zealand', 'Auckland'),
+('NFFN', 'Nadi International Airport', 'Nadi', -17.7554, 177.4430, 'Oceania', 'Fiji', 'Western'),
+('NZSP', 'Amundsen-Scott South Pole Station', NULL, -90.0000, 0.0000, 'Antarctica', 'Antarctica', NULL);
+
+CREATE VIEW v_airport AS
+SELECT ident, name, municipality, latitude_deg, longitude_deg, continent, country, region FROM airport;
