@@ -155,7 +155,8 @@ namespace SimFlightPath.Model
                 {
                     token.WaitHandle.WaitOne(RetryInterval);
                 }
-                else if (WaitHandle.WaitAny(new[] { messageEvent, token.WaitHandle }) == 0)
+                // The token comes first, so that a stopped thread leaves a waiting message alone.
+                else if (WaitHandle.WaitAny(new[] { token.WaitHandle, messageEvent }) == 1)
                 {
                     lock (sync)
                     {

@@ -23,6 +23,8 @@ namespace SimFlightPath.Tests
         {
             Settings.Default.LogFilesPath = folder;
             LogFiles.Instance.FilesPath = folder;
+            // A refresh by the watcher, begun while a file was being written, could end after the test's own.
+            LogFiles.Instance.Watcher.EnableRaisingEvents = false;
         }
 
         /// <summary>

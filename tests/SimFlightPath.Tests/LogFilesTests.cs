@@ -23,6 +23,9 @@ namespace SimFlightPath.Tests
         {
             Settings.Default.LogFilesPath = folder;
             LogFiles.Instance.FilesPath = folder;
+            // The tests refresh the list themselves; a watcher refresh of a file still being
+            // written could replace it afterwards.
+            LogFiles.Instance.Watcher.EnableRaisingEvents = false;
         }
 
         private static PositionData Position(double latitude) => new() { PlaneLatitude = latitude, PlaneLongitude = 2.4, PlaneAltitude = 100 };
@@ -78,8 +81,9 @@ namespace SimFlightPath.Tests
             flight.Name = "Sunday trip";
             flight.SaveName();
 
-            Assert.Equal("Sunday trip", Flights().Single().Name);
             Assert.True(LogFiles.Instance.Watcher.EnableRaisingEvents);
+            LogFiles.Instance.Watcher.EnableRaisingEvents = false;
+            Assert.Equal("Sunday trip", Flights().Single().Name);
         }
 
         [Fact]
