@@ -15,18 +15,8 @@ namespace SimFlightPath.Tests
     /// FlightLogger recording flights replayed by the SimConnect stand-in (stubs/SimConnect), each
     /// into a fresh flights folder.
     /// </summary>
-    public class FlightLoggerTests
+    public class FlightLoggerTests : FlightsFolderTests
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "SimFlightPathTests", Guid.NewGuid().ToString());
-
-        public FlightLoggerTests()
-        {
-            Settings.Default.LogFilesPath = folder;
-            LogFiles.Instance.FilesPath = folder;
-            // A refresh by the watcher, begun while a file was being written, could end after the test's own.
-            LogFiles.Instance.Watcher.EnableRaisingEvents = false;
-        }
-
         /// <summary>
         /// Plays a recording of Data/ until the simulator quits and FlightLogger is disconnected.
         /// </summary>

@@ -12,21 +12,10 @@ namespace SimFlightPath.Tests
     /// <summary>
     /// The flights list, rename, export, merge and folders jobs, each in a fresh flights folder.
     /// </summary>
-    public class LogFilesTests
+    public class LogFilesTests : FlightsFolderTests
     {
         private static readonly Airport Orly = new() { Code = "LFPO", Name = "Orly", City = "Paris", Country = "France" };
         private static readonly Airport LeBourget = new() { Code = "LFPB", Name = "Le Bourget", City = "Paris", Country = "France" };
-
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "SimFlightPathTests", Guid.NewGuid().ToString());
-
-        public LogFilesTests()
-        {
-            Settings.Default.LogFilesPath = folder;
-            LogFiles.Instance.FilesPath = folder;
-            // The tests refresh the list themselves; a watcher refresh of a file still being
-            // written could replace it afterwards.
-            LogFiles.Instance.Watcher.EnableRaisingEvents = false;
-        }
 
         private static PositionData Position(double latitude) => new() { PlaneLatitude = latitude, PlaneLongitude = 2.4, PlaneAltitude = 100 };
 
