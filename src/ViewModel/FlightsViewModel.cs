@@ -32,6 +32,15 @@ namespace SimFlightPath.ViewModel
 
             LogFiles.Instance.PropertyChanged += LogFiles_PropertyChanged;
 
+            // The Descending menu items follow the Ascending settings they invert
+            Properties.Settings.Default.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(Properties.Settings.FlightViewSortByAscending))
+                    OnPropertyChanged(new PropertyChangedEventArgs(nameof(FlightViewSortByDescending)));
+                else if (e.PropertyName == nameof(Properties.Settings.FlightViewGroupByAscending))
+                    OnPropertyChanged(new PropertyChangedEventArgs(nameof(FlightViewGroupByDescending)));
+            };
+
             ExportFlightCommand = new RelayCommand(ExecuteExportFlight);
             DeleteFlightsCommand = new RelayCommand(ExecuteDeleteFlights);
 
