@@ -156,11 +156,15 @@ namespace SimFlightPath
                     _ = Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
                 }
 
-                // The app also quits when no main window has been initialized.
-                if (result == MessageBoxResult.Cancel || Application.Current.MainWindow?.IsInitialized != true)
+                // The app also quits when no main window has been initialized. The window is read
+                // on the UI thread, as the error may come from another thread.
+                Application.Current.Dispatcher.Invoke(() =>
                 {
-                    Application.Current.Shutdown();
-                }
+                    if (result == MessageBoxResult.Cancel || Application.Current.MainWindow?.IsInitialized != true)
+                    {
+                        Application.Current.Shutdown();
+                    }
+                });
             }
             catch (Exception)
             {

@@ -15,18 +15,20 @@ namespace SimFlightPath
             {
                 // It counts as set only if the stored path exactly matches this executable, so a
                 // moved exe reads as not set.
-                return _value.Equals(Registry.CurrentUser.OpenSubKey(_keyName)?.GetValue(_valueName, null));
+                using var key = Registry.CurrentUser.OpenSubKey(_keyName);
+                return _value.Equals(key?.GetValue(_valueName, null));
             }
             set
             {
+                using var key = Registry.CurrentUser.OpenSubKey(_keyName, true);
                 if (value)
                 {
                     // If the Run key cannot be opened, nothing is written and no error is raised.
-                    Registry.CurrentUser.OpenSubKey(_keyName, true)?.SetValue(_valueName, _value);
+                    key?.SetValue(_valueName, _value);
                 }
                 else
                 {
-                    Registry.CurrentUser.OpenSubKey(_keyName, true)?.DeleteValue(_valueName);
+                    key?.DeleteValue(_valueName, false);
                 }
             }
         }

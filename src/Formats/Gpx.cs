@@ -229,9 +229,9 @@ namespace SimFlightPath.Formats
 
             // Create subdirectory if it doesn't exist (e.g. for exporting to a new location)
             string directory = Path.GetDirectoryName(fileName);
-            // GetDirectoryName returns null for a root path. An empty result would make
-            // CreateDirectory throw.
-            if (directory != null)
+            // GetDirectoryName returns null for a root path and an empty string for a bare file
+            // name; neither needs creating.
+            if (!string.IsNullOrEmpty(directory))
                 Directory.CreateDirectory(directory);
 
             using XmlWriter writer = XmlWriter.Create(fileName, XmlWriterSettings);

@@ -307,7 +307,7 @@ namespace SimFlightPath.Formats
             }
 
             string directory = Path.GetDirectoryName(destFileName);
-            if (directory != null)
+            if (!string.IsNullOrEmpty(directory))
                 Directory.CreateDirectory(directory);
 
             stream.Position = 0;

@@ -44,7 +44,7 @@ namespace SimFlightPath.Model {
 
             var stopwatch = Stopwatch.StartNew();
 
-            var command = connection.CreateCommand();
+            using var command = connection.CreateCommand();
             // The box keeps only airports strictly within @deg of the position on each axis. The
             // order uses latitude plus longitude difference rather than true distance, so an
             // airport at 0.05,0.05 ranks behind one at 0.09,0.
@@ -80,7 +80,7 @@ namespace SimFlightPath.Model {
                 return null;
             }
 
-            var command = connection.CreateCommand();
+            using var command = connection.CreateCommand();
             command.CommandText = @"
                     SELECT ident, name, municipality, latitude_deg, longitude_deg, continent, country, region
                     FROM v_airport

@@ -18,13 +18,15 @@ namespace SimFlightPath.View
         }
 
         /// <summary>
-        /// This handler runs on every DataContext change, and each run adds one more item to the
-        /// tree without removing the earlier ones.
+        /// This handler runs on every DataContext change and shows only the current one in the
+        /// tree.
         /// </summary>
         private void FoldersView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             // The view semms to require a collection for its bindings, so wrap this instance in one
-            tvFolders.Items.Add(this.DataContext);
+            tvFolders.Items.Clear();
+            if (this.DataContext != null)
+                tvFolders.Items.Add(this.DataContext);
         }
 
         private void Border_Drop(object sender, DragEventArgs e)

@@ -286,9 +286,9 @@ namespace SimFlightPath.ViewModel
 
                 if (metadata.StartDate != default)
                 {
-                    // A flight that ends on a later day shows a date range. EndDate is compared
-                    // even when it is default.
-                    if (metadata.StartDate.Date == metadata.EndDate.Date)
+                    // A flight that ends on a later day shows a date range; one with no end date
+                    // shows its start date alone.
+                    if (metadata.EndDate == default || metadata.StartDate.Date == metadata.EndDate.Date)
                     {
                         Date = metadata.StartDate.ToString("d");
                     }

@@ -186,7 +186,7 @@ namespace SimFlightPath.ViewModel
                     if (sfd.ShowDialog() == true)
                     {
                         // The wait cursor is set only after the dialog closes, and the finally
-                        // block always puts the arrow back.
+                        // block always clears it again.
                         Mouse.OverrideCursor = Cursors.Wait;
 
                         Properties.Settings.Default.ExportAsFilterIndex = sfd.FilterIndex;
@@ -208,7 +208,7 @@ namespace SimFlightPath.ViewModel
                         }
                         finally
                         {
-                            Mouse.OverrideCursor = Cursors.Arrow;
+                            Mouse.OverrideCursor = null;
                         }
                     }
                 }
@@ -291,10 +291,10 @@ namespace SimFlightPath.ViewModel
                             "ep=1" + // Expand panel by default
                             "&wlb=1" + // Show logo
                             "&wl=0" + // No waypoint labels
-                            "&ti=" + Uri.EscapeUriString(flight.Name) + // Title
+                            "&ti=" + Uri.EscapeDataString(flight.Name) + // Title
                             "&tc=" + lineColor + // Path color
                             "&wc=" + lineColor + // Path outline color ("width color"), same as the path color
-                            "&url=" + Uri.EscapeUriString(url);
+                            "&url=" + Uri.EscapeDataString(url);
 
                         // Open the URI in the OS browser
                         var psi = new ProcessStartInfo
@@ -312,7 +312,7 @@ namespace SimFlightPath.ViewModel
                 }
                 finally
                 {
-                    Mouse.OverrideCursor = Cursors.Arrow;
+                    Mouse.OverrideCursor = null;
                     // The temporary KMZ is deleted whether the upload succeeded or failed. Only
                     // DropBoxException is caught, so any other error still propagates after this
                     // cleanup.

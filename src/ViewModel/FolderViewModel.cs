@@ -56,7 +56,7 @@ namespace SimFlightPath.ViewModel
                 LogFiles.Instance.FilesPath = path;
             }
 
-            Mouse.OverrideCursor = Cursors.Arrow;
+            Mouse.OverrideCursor = null;
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace SimFlightPath.ViewModel
                     }
                 }
                 var stop = false;
-                // An IOException lets the user retry the same file, skip it with Ignore, or end
+                // An IOException or a refused access lets the user retry the same file, skip it with Ignore, or end
                 // the batch with Abort.
                 while (!stop)
                 {
@@ -112,7 +112,7 @@ namespace SimFlightPath.ViewModel
                         }
                         stop = true;
                     }
-                    catch (IOException e)
+                    catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                     {
                         var result = System.Windows.Forms.MessageBox.Show("Error while " + (copy ? "copying" : "moving") + " the file " + Path.GetFileName(sourceFileName) + ":\n" + e.Message, "File operation error", System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore);
                         if (result == System.Windows.Forms.DialogResult.Abort)

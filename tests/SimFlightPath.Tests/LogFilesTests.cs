@@ -95,6 +95,19 @@ namespace SimFlightPath.Tests
 
             Gpx.ExportGpx(WritePlainGpx("No waypoints"), dest);
             Assert.Null(Gpx.LoadFromFile(dest).wpt);
+
+            // A bare file name is written to the current folder
+            var current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder;
+            try
+            {
+                Gpx.ExportGpx(source, "bare.gpx");
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+            }
+            Assert.True(File.Exists(Path.Combine(folder, "bare.gpx")));
         }
 
         [Fact]
