@@ -94,8 +94,8 @@ namespace SimFlightPath.ViewModel
                     }
                 }
                 var stop = false;
-                // An IOException or a refused access lets the user retry the same file, skip it with Ignore, or end
-                // the batch with Abort.
+                // An IOException or a refused access lets the user retry the same file, skip it
+                // with Ignore, or end the batch with Abort.
                 while (!stop)
                 {
                     try
