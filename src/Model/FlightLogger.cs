@@ -95,11 +95,11 @@ namespace SimFlightPath.Model
             }
         }
 
-        private PositionData currentPositonData;
-        public PositionData CurrentPositonData
+        private PositionData currentPositionData;
+        public PositionData CurrentPositionData
         {
-            get { return currentPositonData; }
-            set { Set(ref currentPositonData, value); }
+            get { return currentPositionData; }
+            set { Set(ref currentPositionData, value); }
         }
 
         private SimData currentSimData;
@@ -239,7 +239,7 @@ namespace SimFlightPath.Model
             switch ((Requests)data.dwRequestID)
             {
                 case Requests.PositionData:
-                    CurrentPositonData = (PositionData)data.dwData[0];
+                    CurrentPositionData = (PositionData)data.dwData[0];
                     RecordPosition((PositionData)data.dwData[0]);
                     break;
                 case Requests.SimData:
@@ -247,7 +247,7 @@ namespace SimFlightPath.Model
                     RecordSim((SimData)data.dwData[0]);
                     break;
                 case Requests.PullPositionData:
-                    CurrentPositonData = (PositionData)data.dwData[0];
+                    CurrentPositionData = (PositionData)data.dwData[0];
                     break;
                 case Requests.PullSimData:
                     CurrentSimData = (SimData)data.dwData[0];

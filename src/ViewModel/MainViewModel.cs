@@ -143,9 +143,8 @@ namespace SimFlightPath.ViewModel
                 case "Connected":
                     RefreshConnectionText();
                     break;
-                // The property names are matched as strings and must match FlightLogger exactly,
-                // including the spelling "CurrentPositon".
-                case "CurrentPositonData":
+                // The property names are matched as strings and must match FlightLogger exactly.
+                case "CurrentPositionData":
                     // Rows are rebuilt only while the sim data page is visible.
                     if (CurrentView == SimDataView)
                     {
@@ -157,7 +156,7 @@ namespace SimFlightPath.ViewModel
                         foreach (FieldInfo fi in typeof(PositionData).GetFields())
                         {
 
-                            vars[fi.Name] = fi.GetValue(FlightLogger.Instance.CurrentPositonData)?.ToString();
+                            vars[fi.Name] = fi.GetValue(FlightLogger.Instance.CurrentPositionData)?.ToString();
                         }
                         foreach (FieldInfo fi in typeof(SimData).GetFields())
                         {
