@@ -49,7 +49,7 @@ namespace SimFlightPath.Formats
                 gpx.wpt = Gpx.FilterWaypoints(gpx.wpt).ToArray();
 
             // twoD switches off both the shadow line and the extrusion, whatever the settings say.
-            bool twoD2 = !twoD && Settings.Default.DrawKmlShadowLine;
+            bool shadowLine = !twoD && Settings.Default.DrawKmlShadowLine;
             bool twoAndHalfD = !twoD && Settings.Default.DrawKmlExtrudeLine;
             // Always false, so the replay style and the gx:Track blocks below are never written.
             bool replay = false;
@@ -91,7 +91,7 @@ namespace SimFlightPath.Formats
                 writer.WriteEndElement();
                 writer.WriteEndElement();
 
-                if (twoD2)
+                if (shadowLine)
                 {
                     writer.WriteStartElement("Style");
                     writer.WriteAttributeString("id", "ShadowLine");
@@ -181,7 +181,7 @@ namespace SimFlightPath.Formats
                     writer.WriteEndElement();
                     writer.WriteEndElement();
 
-                    if (twoD2)
+                    if (shadowLine)
                     {
                         writer.WriteStartElement("Placemark");
                         writer.WriteElementString("name", trk.name + " (Shadow)");

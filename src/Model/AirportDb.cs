@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.SQLite;
-using System.Diagnostics;
 using System.Linq;
 
 namespace SimFlightPath.Model {
@@ -41,8 +40,6 @@ namespace SimFlightPath.Model {
             if (connection == null) {
                 return null;
             }
-
-            var stopwatch = Stopwatch.StartNew();
 
             using var command = connection.CreateCommand();
             // The box keeps only airports strictly within @deg of the position on each axis. The

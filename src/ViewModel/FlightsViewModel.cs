@@ -287,7 +287,7 @@ namespace SimFlightPath.ViewModel
                         // throws.
                         string lineColor = Properties.Settings.Default.LineColor.Substring(len - 6, 6);
 
-                        var url2 = "https://gpsvisualizer.com/atlas/map?" +
+                        var gpsVisualizerUrl = "https://gpsvisualizer.com/atlas/map?" +
                             "ep=1" + // Expand panel by default
                             "&wlb=1" + // Show logo
                             "&wl=0" + // No waypoint labels
@@ -299,7 +299,7 @@ namespace SimFlightPath.ViewModel
                         // Open the URI in the OS browser
                         var psi = new ProcessStartInfo
                         {
-                            FileName = url2,
+                            FileName = gpsVisualizerUrl,
                             UseShellExecute = true
                         };
 

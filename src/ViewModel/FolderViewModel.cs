@@ -2,7 +2,6 @@ using SimFlightPath.Model;
 using SimFlightPath.View;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
@@ -48,8 +47,6 @@ namespace SimFlightPath.ViewModel
         void SelectFolder(object parameter)
         {
             Mouse.OverrideCursor = Cursors.Wait;
-
-            var watch = Stopwatch.StartNew();
 
             if (parameter is string path)
             {

@@ -36,11 +36,11 @@ namespace SimFlightPath.ViewModel
                 var lastFile = files?.OrderBy(file => { return file.FlightMetadata.StartDate; }).LastOrDefault();
                 if (lastFile != null)
                 {
-                    FlightViewModel lvm = new FlightViewModel(lastFile);
-                    lvm.OpenFileCommand?.Execute(null);
+                    FlightViewModel flightViewModel = new FlightViewModel(lastFile);
+                    flightViewModel.OpenFileCommand?.Execute(null);
                     return;
                 }
-                var mb = MessageBox.Show("No flight found.", "SimFlightPath", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBox.Show("No flight found.", "SimFlightPath", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             });
 
             QuitCommand = new RelayCommand(p =>

@@ -131,7 +131,7 @@ namespace SimFlightPath.ViewModel
             {
                 DropBoxAuthenticationInProgress = true;
                 var dropBox = new DropBox();
-                var success = await dropBox.GetAccessToken();
+                await dropBox.GetAccessToken();
             }
             finally
             {
